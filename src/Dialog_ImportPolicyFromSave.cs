@@ -17,8 +17,6 @@ using System.Reflection;
 using System.Xml;
 using UnityEngine;
 using Verse;
-using Verse.AI;
-using Verse.Sound;
 
 namespace AutoSurgeryPolicy
 {
@@ -389,7 +387,7 @@ namespace AutoSurgeryPolicy
             }
             else if (condition.type == ConditionType.Gender)
             {
-                condition.pawnGender = GetNodeEnum<Gender>(cNode, "pawnGender", Gender.Female);
+                condition.pawnGender = GetNodeEnum<Gender>(cNode, "pawnGender", Gender.None);
             }
 
             return condition;

@@ -13,7 +13,6 @@ using System.Linq;
 using UnityEngine;
 using Verse;
 using RimWorld;
-using RimWorld.Planet;
 
 namespace AutoSurgeryPolicy
 {
@@ -122,10 +121,11 @@ namespace AutoSurgeryPolicy
             
             // Legacy Load Support
             List<SurgeryCondition> legacyConditions = null;
-            // Reads the pre-group key "conditions". It is only set when an older save contains it.
+            // Reads the pre-group key "conditions". It is only set when an older save contains it,
+            // and only in the LoadingVars pass, so the conversion runs in that pass.
             Scribe_Collections.Look(ref legacyConditions, "conditions", LookMode.Deep);
 
-            if (Scribe.mode == LoadSaveMode.PostLoadInit)
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
                 // Saves with a missing or empty ID get a new GUID instead of keeping the
                 // constructor's value, which Scribe reset to the null default.
