@@ -21,7 +21,6 @@ namespace Verse
         public static IEnumerable<T> AllDefs => defs;
         public static T GetNamedSilentFail(string defName) => defs.FirstOrDefault(d => d.defName == defName);
         public static void Add(T def) => defs.Add(def);
-        public static void Clear() => defs.Clear();
     }
 
     public enum ThingCategory { None, Item, Pawn }

@@ -15,7 +15,7 @@ namespace Verse
 
     public enum LoadSaveMode { Inactive, Saving, LoadingVars, ResolvingCrossRefs, PostLoadInit }
 
-    public enum LookMode { Undefined, Value, Deep, Reference }
+    public enum LookMode { Value, Deep, Reference }
 
     public static class Scribe
     {
@@ -123,9 +123,9 @@ namespace Verse
 
     public static class Scribe_Values
     {
-        public static void Look<T>(ref T value, string label, T defaultValue = default(T), bool forceSave = false)
+        public static void Look<T>(ref T value, string label, T defaultValue = default(T))
         {
-            if (Scribe.mode == LoadSaveMode.Saving && (forceSave || !Equals(value, defaultValue)) && value != null)
+            if (Scribe.mode == LoadSaveMode.Saving && !Equals(value, defaultValue) && value != null)
                 Scribe.Write(Scribe.curNode, label, Scribe.ToText(value));
             else if (Scribe.mode == LoadSaveMode.LoadingVars)
             {

@@ -100,8 +100,6 @@ namespace RimWorld
 
         public PawnTable(PawnTableDef def, Func<IEnumerable<Pawn>> pawnsGetter) { this.def = def; this.pawnsGetter = pawnsGetter; }
 
-        public PawnTableDef Def => def;
-
         /// <summary>Clicking the sorting column again flips the order.</summary>
         public void SortBy(PawnColumnWorker worker)
         {

@@ -28,11 +28,11 @@ namespace Verse
         public static void TipRegion(Rect rect, string tip) { }
     }
 
+    /// <summary>A drawn control, its rect shifted by the groups it was drawn in.</summary>
     public class DrawnControl
     {
         public string kind, text;
         public Rect rect;
-        public override string ToString() => kind + " \"" + text + "\"";
     }
 
     public enum InputKind { Click, Type, Slider, Toggle, Choose }

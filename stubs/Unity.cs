@@ -16,7 +16,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMax => x + width;
-        public float yMax => y + height;
     }
 
     public struct Color
@@ -35,10 +34,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
         public static int Clamp(int value, int min, int max) => value < min ? min : (value > max ? max : value);
         public static float Clamp(float value, float min, float max) => value < min ? min : (value > max ? max : value);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
