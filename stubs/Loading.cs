@@ -27,7 +27,7 @@ namespace Verse
 
     public static class PlayDataLoader
     {
-        public static bool Loaded { get; private set; }
+        private static bool loaded;
 
         /// <summary>The game's own data, shipped beside this assembly.</summary>
         public static string GameDataFolder => Path.Combine(Path.GetDirectoryName(new Uri(typeof(Def).Assembly.CodeBase).LocalPath), "Data");
@@ -35,8 +35,8 @@ namespace Verse
         /// <summary>Loads the game and one mod as the game does, once per process.</summary>
         public static void LoadAllPlayData(string modFolder)
         {
-            if (Loaded) return;
-            Loaded = true;
+            if (loaded) return;
+            loaded = true;
             string modName = XmlText(Path.Combine(modFolder, "About", "About.xml"), "ModMetaData/name");
             foreach (string dll in Directory.GetFiles(Path.Combine(modFolder, "Assemblies"), "*.dll"))
             {
