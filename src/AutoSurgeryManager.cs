@@ -23,6 +23,9 @@ namespace AutoSurgeryPolicy
 
         // In-memory runtime cache of which Pawn has which Policy
         public Dictionary<Pawn, SurgeryPolicy> pawnPolicies = new Dictionary<Pawn, SurgeryPolicy>();
+        // Working lists Scribe needs to load a dictionary whose keys are references
+        private List<Pawn> pawnPoliciesKeys;
+        private List<SurgeryPolicy> pawnPoliciesValues;
 
         // Default policy applied to newly captured prisoners
         public SurgeryPolicy defaultPrisonerPolicy = null;
@@ -99,7 +102,7 @@ namespace AutoSurgeryPolicy
             Scribe_Collections.Look(ref policies, "policies", LookMode.Deep);
             // Pawns and policies here are saved as references, so on load they point to the same
             // objects held in policies and on the map.
-            Scribe_Collections.Look(ref pawnPolicies, "pawnPolicies", LookMode.Reference, LookMode.Reference);
+            Scribe_Collections.Look(ref pawnPolicies, "pawnPolicies", LookMode.Reference, LookMode.Reference, ref pawnPoliciesKeys, ref pawnPoliciesValues);
             Scribe_References.Look(ref defaultPrisonerPolicy, "defaultPrisonerPolicy", false);
             Scribe_Collections.Look(ref lastExecutedTicks, "lastExecutedTicks", LookMode.Value, LookMode.Value);
 

@@ -147,10 +147,13 @@ namespace AutoSurgeryPolicy
             if (Widgets.ButtonText(deleteRect, "Delete") && SelectedPolicy != null)
             {
                 // At least one policy must remain. After removing a policy, the first remaining
-                // one becomes the selection.
+                // one becomes the selection, and pawns and the prisoner default that used it fall
+                // back to no assignment.
                 if (manager.policies.Count > 1)
                 {
                     manager.policies.Remove(SelectedPolicy);
+                    if (manager.defaultPrisonerPolicy == SelectedPolicy) manager.defaultPrisonerPolicy = null;
+                    foreach (Pawn pawn in manager.pawnPolicies.Where(p => p.Value == SelectedPolicy).Select(p => p.Key).ToList()) manager.pawnPolicies.Remove(pawn);
                     SelectedPolicy = manager.policies[0];
                 }
                 else

@@ -178,8 +178,23 @@ namespace Verse
             }
         }
 
-        /// <summary>Keys and values go in two parallel lists; references are resolved in ResolvingCrossRefs.</summary>
+        /// <summary>Reference keys can't be loaded without the working lists of the other overload.</summary>
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode)
+        {
+            List<K> keysWorkingList = null;
+            List<V> valuesWorkingList = null;
+            if (keyLookMode == LookMode.Reference && Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                Log.Error($"Dictionary {label} has reference keys and needs working lists to load.");
+                dict = null;
+            }
+            else if (keyLookMode != LookMode.Reference || Scribe.mode == LoadSaveMode.Saving)
+                Look(ref dict, label, keyLookMode, valueLookMode, ref keysWorkingList, ref valuesWorkingList);
+        }
+
+        /// <summary>Keys and values go in two parallel lists; references are resolved in ResolvingCrossRefs.</summary>
+        public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode,
+            ref List<K> keysWorkingList, ref List<V> valuesWorkingList)
         {
             bool refs = keyLookMode == LookMode.Reference || valueLookMode == LookMode.Reference;
             if (Scribe.mode == LoadSaveMode.Saving && dict != null)
@@ -197,13 +212,10 @@ namespace Verse
                 XmlElement node = Scribe.Child(label);
                 dict = node == null ? null : new Dictionary<K, V>();
                 if (node == null || (refs && Scribe.mode == LoadSaveMode.LoadingVars)) return;
-                var keys = node["keys"].ChildNodes.OfType<XmlElement>().ToList();
-                var values = node["values"].ChildNodes.OfType<XmlElement>().ToList();
-                for (int i = 0; i < keys.Count; i++)
-                {
-                    K key = (K)Item(keys[i].InnerText, typeof(K), keyLookMode);
-                    if (key != null) dict[key] = (V)Item(values[i].InnerText, typeof(V), valueLookMode);
-                }
+                keysWorkingList = node["keys"].ChildNodes.OfType<XmlElement>().Select(li => (K)Item(li.InnerText, typeof(K), keyLookMode)).ToList();
+                valuesWorkingList = node["values"].ChildNodes.OfType<XmlElement>().Select(li => (V)Item(li.InnerText, typeof(V), valueLookMode)).ToList();
+                for (int i = 0; i < keysWorkingList.Count; i++)
+                    if (keysWorkingList[i] != null) dict[keysWorkingList[i]] = valuesWorkingList[i];
             }
         }
 

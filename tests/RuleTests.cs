@@ -242,10 +242,16 @@ namespace AutoSurgeryPolicy.Tests
         }
 
         [Fact]
-        public void TheLastPolicyCannotBeDeleted()
+        public void DeletingAPolicyDropsItsUsesAndTheLastCannotGo()
         {
+            Pawn alice = AddPawn("Alice"), carl = AddPawn("Carl", Gender.Male, prisoner: true);
+            manager.pawnPolicies[alice] = manager.defaultPrisonerPolicy = Policy("Default");
+            manager.pawnPolicies[carl] = Policy("Organ removal");
             Find.WindowStack.Add(new Dialog_ManageSurgeryPolicies());
             Click("Delete");
+            Assert.Null(manager.defaultPrisonerPolicy);
+            Assert.Equal(new[] { carl }, manager.pawnPolicies.Keys);
+            Assert.Contains("Default Prisoner Policy: None (No automated surgery)", Shown());
             Click("Delete");
             Assert.Equal(new[] { "Organ removal" }, manager.policies.Select(p => p.label));
             Assert.Equal(new[] { "[RejectInput] Cannot delete the last policy." }, Output);
