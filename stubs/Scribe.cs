@@ -183,13 +183,13 @@ namespace Verse
         {
             List<K> keysWorkingList = null;
             List<V> valuesWorkingList = null;
-            if (keyLookMode == LookMode.Reference && Scribe.mode == LoadSaveMode.LoadingVars)
+            if (keyLookMode == LookMode.Reference && Scribe.mode != LoadSaveMode.Saving)
             {
-                Log.Error($"Dictionary {label} has reference keys and needs working lists to load.");
+                if (Scribe.mode == LoadSaveMode.LoadingVars) Log.Error($"Dictionary {label} has reference keys and needs working lists to load.");
                 dict = null;
+                return;
             }
-            else if (keyLookMode != LookMode.Reference || Scribe.mode == LoadSaveMode.Saving)
-                Look(ref dict, label, keyLookMode, valueLookMode, ref keysWorkingList, ref valuesWorkingList);
+            Look(ref dict, label, keyLookMode, valueLookMode, ref keysWorkingList, ref valuesWorkingList);
         }
 
         /// <summary>Keys and values go in two parallel lists; references are resolved in ResolvingCrossRefs.</summary>
