@@ -88,14 +88,13 @@ namespace AutoSurgeryPolicy
             foreach (var p in manager.policies)
             {
                 // Each option's lambda captures its own policy reference.
-                SurgeryPolicy localPolicy = p; 
                 list.Add(new Widgets.DropdownMenuElement<SurgeryPolicy>
                 {
-                    option = new FloatMenuOption(localPolicy.label, () => 
+                    option = new FloatMenuOption(p.label, () => 
                     {
-                        manager.pawnPolicies[pawn] = localPolicy;
+                        manager.pawnPolicies[pawn] = p;
                     }),
-                    payload = localPolicy
+                    payload = p
                 });
             }
 
